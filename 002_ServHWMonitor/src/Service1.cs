@@ -478,7 +478,7 @@ namespace Serv.HWMonitor
             pipeSecurity.AddAccessRule(pipeAccessRule);
 
             pipeServer = new NamedPipeServerStream("HWMPipe", PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
-                    PipeOptions.WriteThrough | PipeOptions.Asynchronous, 2048, 2048, pipeSecurity);
+                    PipeOptions.WriteThrough | PipeOptions.Asynchronous, 2048, 2048, Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null);
 
  
             try
@@ -776,7 +776,7 @@ namespace Serv.HWMonitor
                         catch (Exception e)
                         {
                             QueueLog("Writing Error:" + e.Message);
-                            pipeServer.Disconnect();
+                            if (!_stopping) { pipeServer.Disconnect(); }
                             break;
                         }
                         
@@ -825,7 +825,7 @@ namespace Serv.HWMonitor
                         catch (Exception e)
                         {
                             QueueLog("Writing Error:" + e.Message);
-                            pipeServer.Disconnect();
+                            if (!_stopping) { pipeServer.Disconnect(); }
                             break;
                         }
 
@@ -838,7 +838,7 @@ namespace Serv.HWMonitor
             }
             finally
             {
-                if (pipeServer.IsConnected)
+                if (!_stopping && pipeServer.IsConnected)
                 {
                     pipeServer.Disconnect();
                 }
