@@ -12,12 +12,6 @@ namespace Tests
     /// </summary>
     public class BackendTests
     {
-        private static string After(string log, string line)
-        {
-            int at = log.LastIndexOf(line);
-            return at < 0 ? "" : log.Substring(at);
-        }
-
         [Fact]
         public void StartReadsTheSavedSelectionCataloguesTheSensorsAndLogsTheReport()
         {
@@ -146,11 +140,11 @@ namespace Tests
 
                 h.Service.PowerEvent(PowerBroadcastStatus.Suspend);
                 Thread.Sleep(2500);
-                Assert.DoesNotContain("Loop prechecking", After(h.Log(), "Power suspending"));
+                Assert.DoesNotContain("Loop prechecking", ServiceHarness.After(h.Log(), "Power suspending"));
 
                 h.Service.PowerEvent(PowerBroadcastStatus.ResumeSuspend);
-                Assert.True(ServiceHarness.WaitFor(() => After(h.Log(), "Timer resumed").Contains("Device found, connected")));
-                Assert.Contains("Device not connected...", After(h.Log(), "Timer resumed"));
+                Assert.True(ServiceHarness.WaitFor(() => ServiceHarness.After(h.Log(), "Timer resumed").Contains("Device found, connected")));
+                Assert.Contains("Device not connected...", ServiceHarness.After(h.Log(), "Timer resumed"));
             }
         }
 
@@ -167,7 +161,7 @@ namespace Tests
                 Assert.True(ServiceHarness.WaitFor(() => h.Closed));
                 Assert.Contains("Being stopped", h.Log());
                 Thread.Sleep(2500);
-                Assert.DoesNotContain("Loop prechecking", After(h.Log(), "Being stopped"));
+                Assert.DoesNotContain("Loop prechecking", ServiceHarness.After(h.Log(), "Being stopped"));
             }
         }
     }

@@ -88,6 +88,22 @@ namespace Tests
         }
 
         [Fact]
+        public void TheDisplayLoopReconnectsWhenTheDeviceIsGoneAndBack()
+        {
+            using (ServiceHarness h = new ServiceHarness())
+            {
+                h.Start();
+                Environment.SetEnvironmentVariable("HIDSTUB_UNPLUGGED", "1");
+                Assert.True(ServiceHarness.WaitFor(() => h.Log().Contains("USB Write error")));
+                Assert.NotNull(h.Next(f => f[0] == 0x01 && f[2] == 0xE0 && f[3] == 1));
+
+                Environment.SetEnvironmentVariable("HIDSTUB_UNPLUGGED", null);
+                Assert.True(ServiceHarness.WaitFor(() => ServiceHarness.After(h.Log(), "USB Write error").Contains("Device found, connected")));
+                Assert.NotNull(h.Next(f => f[0] == 0x01 && f[2] == 0xE0 && f[3] == 3));
+            }
+        }
+
+        [Fact]
         public void F4SendsTheDeviceVersion()
         {
             using (ServiceHarness h = new ServiceHarness())

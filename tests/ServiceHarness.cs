@@ -171,6 +171,15 @@ namespace Tests
             return Directory.Exists(folder) ? string.Concat(Directory.GetFiles(folder, "ServiceLog_*.txt").Select(File.ReadAllText)) : "";
         }
 
+        /// <summary>
+        /// The log from the last time the line was written, empty when it never was.
+        /// </summary>
+        public static string After(string log, string line)
+        {
+            int at = log.LastIndexOf(line);
+            return at < 0 ? "" : log.Substring(at);
+        }
+
         public static bool WaitFor(Func<bool> condition, int ms = 15000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(ms);
