@@ -77,7 +77,7 @@ namespace Tests
                 byte[] selection;
                 var names = h.Catalogue(out selection);
                 byte[] choice = { (byte)names["CPUTIN"], (byte)names["edge"], (byte)names["nct6775 fan2"], (byte)names["amdgpu fan1"], 201, 202, 0, 0 };
-                h.Send(new byte[] { 0x03, 0x21, 0xF2 }.Concat(choice).ToArray());
+                h.Apply(choice);
 
                 string file = Path.Combine(ServiceHarness.Dir, "ServiceInit.cfg");
                 Assert.True(ServiceHarness.WaitFor(() => File.Exists(file) && File.ReadAllBytes(file).SequenceEqual(choice)));

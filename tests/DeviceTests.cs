@@ -73,7 +73,7 @@ namespace Tests
                 byte[] selection;
                 var names = h.Catalogue(out selection);
                 byte[] choice = { (byte)names["Package id 0"], (byte)names["edge"], (byte)names["CPU Fan"], (byte)names["amdgpu fan1"], 201, 201, 0, 0 };
-                h.Send(new byte[] { 0x03, 0x21, 0xF2 }.Concat(choice).ToArray());
+                h.Apply(choice);
                 Assert.True(ServiceHarness.WaitFor(() => h.Shown().Contains("display 45 C 1200 RPM")));
 
                 h.Set("hwmon0", "temp1", 47000);
@@ -81,7 +81,7 @@ namespace Tests
 
                 choice[4] = 202;
                 choice[5] = 0;
-                h.Send(new byte[] { 0x03, 0x21, 0xF2 }.Concat(choice).ToArray());
+                h.Apply(choice);
                 Assert.True(ServiceHarness.WaitFor(() => h.Shown().Contains("display 50 C -- RPM")));
                 Assert.DoesNotContain("mismatch", h.Log());
             }

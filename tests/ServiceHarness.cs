@@ -121,6 +121,14 @@ namespace Tests
         }
 
         /// <summary>
+        /// Applies a selection of eight slots (F2), as the window's Apply does.
+        /// </summary>
+        public void Apply(byte[] choice)
+        {
+            Send(new byte[] { 0x03, 0x21, 0xF2 }.Concat(choice).ToArray());
+        }
+
+        /// <summary>
         /// The next frame from the backend that matches, or null once the pipe closes or time is up.
         /// </summary>
         public byte[] Next(Func<byte[], bool> match, int ms = 15000)
