@@ -1547,6 +1547,7 @@ namespace Apps.HardwareMonitor
             // The combos, queues and name map are cleared here before the pipe thread asks again,
             // so the new list replaces the old one.
             UpdatingSensor = 1;
+            IsToggleRefresh = true;
 
             if (UpdatingSensor == 1)
             {
