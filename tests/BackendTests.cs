@@ -17,14 +17,13 @@ namespace Tests
         {
             using (ServiceHarness h = new ServiceHarness())
             {
-                File.WriteAllBytes(Path.Combine(ServiceHarness.Dir, "ServiceInit.cfg"), new byte[] { 0, 0, 0, 0, 202, 202, 0, 0 });
+                File.WriteAllBytes(Path.Combine(ServiceHarness.Dir, "ServiceInit.cfg"), new byte[] { 1, 2, 3, 4, 202, 202, 0, 0 });
+                h.Chip("hwmon3", "amdgpu", "temp1", "edge", 52000, "fan1", null, 1600);
                 h.Start();
                 byte[] selection;
                 var names = h.Catalogue(out selection);
 
-                Assert.Equal(names["Package id 0"], selection[0]);
-                Assert.Equal(names["edge"], selection[1]);
-                Assert.Equal(new byte[] { 202, 202 }, selection.Skip(4));
+                Assert.Equal(new byte[] { 1, 2, 3, 4, 202, 202 }, selection);
                 Assert.True(ServiceHarness.WaitFor(() => h.Log().Contains("Waiting for GUI connection")));
                 string log = h.Log();
                 Assert.Contains("Starting service", log);
@@ -85,7 +84,7 @@ namespace Tests
                 h.Service.StopService();
                 h.Start();
                 h.Catalogue(out selection);
-                Assert.Equal(new byte[] { (byte)names["nct6775 fan2"], 201, 202 }, new[] { selection[2], selection[4], selection[5] });
+                Assert.Equal(choice.Take(6), selection);
             }
         }
 
@@ -115,7 +114,9 @@ namespace Tests
             using (ServiceHarness h = new ServiceHarness())
             {
                 h.Start();
-                Assert.NotNull(h.Next(f => f[0] == 0x02 && f[1] > 0x80 && f[2] == 0xF0 && ServiceHarness.Text(f).EndsWith("Connected")));
+                StringBuilder before = new StringBuilder();
+                Assert.NotNull(h.Next(f => f[0] == 0x02 && f[1] > 0x80 && f[2] == 0xF0 && before.Append(ServiceHarness.Text(f)).ToString().EndsWith("Connected")));
+                Assert.DoesNotContain("Starting service", before.ToString());
                 byte[] selection;
                 var names = h.Catalogue(out selection);
                 byte[] stats = h.Next(f => f[0] == 0x01 && f[1] == 0x8A && f[2] == 0xE0 && ServiceHarness.Value(f, names["Package id 0"]) == 45);

@@ -58,7 +58,7 @@ namespace Tests
             Chip("hwmon2", "amdgpu", "temp1", "edge", 50000, "fan1", null, 1500);
         }
 
-        private void Chip(string folder, string name, params object[] sensors)
+        public void Chip(string folder, string name, params object[] sensors)
         {
             Directory.CreateDirectory(Path.Combine(Hwmon, folder));
             File.WriteAllText(Path.Combine(Hwmon, folder, "name"), name + "\n");

@@ -32,6 +32,7 @@ namespace Serv.HWMonitor
         private double MaxCPU, MaxGPU, MaxRAM, MaxFan;
 
         private object pipesema = new object();
+        private object usbsema = new object();
 
         private byte pktidx;
         private bool _busy;
@@ -302,6 +303,7 @@ namespace Serv.HWMonitor
                
 
                 // Serial port or USB
+                lock (usbsema)
                 if (ConnectedDevice == null)
                 {
                     WriteLog("Device not connected...");
@@ -522,6 +524,8 @@ namespace Serv.HWMonitor
                                         if (data[0] == 0x03 && data[1] == 0x81 && data[2] == 0xF5)
                                         {
                                                 QueueLog("FW Update Pass Through");
+                                            lock (usbsema)
+                                            {
 
                                                 byte[] bootbuf = new byte[65];
                                                 bootbuf[0] = 0x01;
@@ -536,6 +540,7 @@ namespace Serv.HWMonitor
                                                     byte[] passth = new byte[64];
                                                     System.Buffer.BlockCopy(buf, 2, passth, 0, 60);
                                                 }
+                                            }
 
 
                                         }
@@ -550,6 +555,8 @@ namespace Serv.HWMonitor
                                         if (data[0] == 0x03 && data[1] == 0x81 && data[2] == 0xF4)
                                         {
                                             QueueLog("Requesting Version");
+                                            lock (usbsema)
+                                            {
 
                                                 byte[] bootbuf = new byte[65];
                                                 bootbuf[0] = 0x01;
@@ -574,6 +581,7 @@ namespace Serv.HWMonitor
                                                     }
 
                                                 }
+                                            }
 
                                         }
                                         
@@ -1094,11 +1102,14 @@ namespace Serv.HWMonitor
 
                     WriteLog("Power resuming " + _busy.ToString());
 
-                    if (ConnectedDevice != null){ConnectedDevice.Dispose();}
+                    lock (usbsema)
+                    {
+                        if (ConnectedDevice != null){ConnectedDevice.Dispose();}
 
-                    System.Threading.Thread.Sleep(500);
+                        System.Threading.Thread.Sleep(500);
 
-                    ConnectedDevice = null;
+                        ConnectedDevice = null;
+                    }
 
                     System.Threading.Thread.Sleep(500);
 
@@ -1124,7 +1135,7 @@ namespace Serv.HWMonitor
 
         protected override void OnStart(string[] args)
         {
-            Debugger.Break();
+            if (Debugger.IsAttached) { Debugger.Break(); }
 
             try
             {
@@ -1174,7 +1185,7 @@ namespace Serv.HWMonitor
                             {
                                 CpuFans.Add(sensor.Name);
                                 AllSensors.Add(0);
-                                ListSensors.Add(sensor.Name, incre++);
+                                ListSensors[sensor.Name] = incre++;
                             }
 
                             if (sensor.SensorType == SensorType.Temperature)
@@ -1183,7 +1194,7 @@ namespace Serv.HWMonitor
                                 {
                                     CpuSensors.Add(sensor.Name);
                                     AllSensors.Add(0);
-                                    ListSensors.Add(sensor.Name, incre++);
+                                    ListSensors[sensor.Name] = incre++;
                                 }
                             }
                         }
@@ -1198,34 +1209,34 @@ namespace Serv.HWMonitor
                             {
                                 if (sensor.Name.Contains("Package"))
                                 {
-                                    SelectedSensors[0] = (byte)incre;
+                                    if (!SelectedSensorsFlag) { SelectedSensors[0] = (byte)incre; }
                                 }
                                 else
                                 if (sensor.Name.Contains("Cores"))
                                 {
-                                    SelectedSensors[0] = (byte)incre;
+                                    if (!SelectedSensorsFlag) { SelectedSensors[0] = (byte)incre; }
                                 }
                                 else
                                 if (sensor.Name.Contains("Tdie"))
                                 {
-                                    SelectedSensors[0] = (byte)incre;                                  
+                                    if (!SelectedSensorsFlag) { SelectedSensors[0] = (byte)incre; }
                                 }
                                 
 
                                 CpuSensors.Add(sensor.Name);
                                 AllSensors.Add(0);
-                                ListSensors.Add(sensor.Name, incre++);                               
+                                ListSensors[sensor.Name] = incre++;                               
                             }
 
                             if (hw.HardwareType == HardwareType.GpuNvidia || hw.HardwareType == HardwareType.GpuAti || hw.HardwareType == HardwareType.GpuIntel)
                             {
                                 GpuSensors.Add(sensor.Name);
                                 AllSensors.Add(0);
-                                if (!sensor.Name.Contains("Hot Spot"))
+                                if (!SelectedSensorsFlag && !sensor.Name.Contains("Hot Spot"))
                                 {
                                     SelectedSensors[1] = (byte)incre;
                                 }
-                                ListSensors.Add(sensor.Name, incre++);
+                                ListSensors[sensor.Name] = incre++;
                             }
 
                         }
@@ -1235,8 +1246,8 @@ namespace Serv.HWMonitor
                             {
                                 CpuFans.Add(sensor.Name);
                                 AllSensors.Add(0);
-                                SelectedSensors[2] = (byte)incre;
-                                ListSensors.Add(sensor.Name, incre++);
+                                if (!SelectedSensorsFlag) { SelectedSensors[2] = (byte)incre; }
+                                ListSensors[sensor.Name] = incre++;
 
                                
                             }
@@ -1245,8 +1256,8 @@ namespace Serv.HWMonitor
                             {
                                 GpuFans.Add(sensor.Name);
                                 AllSensors.Add(0);
-                                SelectedSensors[3] = (byte)incre;
-                                ListSensors.Add(sensor.Name, incre++);
+                                if (!SelectedSensorsFlag) { SelectedSensors[3] = (byte)incre; }
+                                ListSensors[sensor.Name] = incre++;
                             }
                         }
                     }
@@ -1634,7 +1645,7 @@ namespace Serv.HWMonitor
             string msg = "(" + DateTime.Now.ToString(dateFormat) + ")\t[Backend]\t" + m;
 
             LogQueue.Enqueue(msg);
-            MessageQueue.Enqueue(msg);
+            if (pipeServer != null && pipeServer.IsConnected) { MessageQueue.Enqueue(msg); }
         }
 
         public void FlushLog()
