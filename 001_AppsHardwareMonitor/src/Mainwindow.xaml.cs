@@ -113,8 +113,8 @@ namespace Apps.HardwareMonitor
                         logger.Info("Connecting to backend");
                         try {
                             // Waits up to 3 seconds. On failure the loop checks IsClosing and
-                            // tries again.
-                            pipeClient.Connect(3000);
+                            // tries again. A pipe still connected after an error is read again.
+                            if (!pipeClient.IsConnected) pipeClient.Connect(3000);
                         }
                         catch (Exception ex)
                         {
@@ -1215,9 +1215,10 @@ namespace Apps.HardwareMonitor
                     }
                 }
 
-                if (Dev == null)
+                if (Dev == null || Dev.Handle == IntPtr.Zero)
                 {
                     logger.Critical("No valid device found, terminated.");
+                    backendservice.Start();
                     return Belvitec.Library.RetCode.DeviceNotFound;
                 }
 
@@ -1238,6 +1239,7 @@ namespace Apps.HardwareMonitor
                         logger.Critical("Communication error!.");
                         logger.Critical("Firmware update failed.");
                         HidApi.hid_exit();
+                        backendservice.Start();
                         return Belvitec.Library.RetCode.RuntimeError;
                     }
                 }
@@ -1298,6 +1300,7 @@ namespace Apps.HardwareMonitor
                 logger.Exception(ex);
                 logger.Critical("Firmware update failed.");
                     HidApi.hid_exit();
+                    try { backendservice.Start(); } catch (Exception startex) { logger.Info(startex.Message); }
                     return Belvitec.Library.RetCode.RuntimeError;
             }
 
