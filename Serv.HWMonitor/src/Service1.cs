@@ -28,8 +28,8 @@ namespace Serv.HWMonitor
         private int UPDATESPEED = 1000;
 
         public Computer computer;
-        private double TempCPU, TempGPU, TempRAM, SpeedFan;
-        private double MaxCPU, MaxGPU, MaxRAM, MaxFan;
+        private double TempCPU, TempGPU, TempRAM, SpeedGPUFan;
+        private double MaxCPU, MaxGPU, MaxRAM, SpeedCPUFan;
 
         private object pipesema = new object();
         private object usbsema = new object();
@@ -103,9 +103,9 @@ namespace Serv.HWMonitor
                 {
                     try
                     {
-                        float TempCPUProc = 0;
-                        float TempCPU2 = 0;
-                        bool proc = false;
+                        float SpeedBoardFan = 0;
+                        float TempCPUFallback = 0;
+                        bool mainFound = false;
 
                         foreach (IHardware hw in computer.Hardware)
                         {
@@ -125,14 +125,14 @@ namespace Serv.HWMonitor
                                             {
                                                 AllSensors[ListSensors[sensor.Name]] = ((int)v);
                                             }
-                                            if ((v) > 0 && TempCPUProc == 0)
+                                            if ((v) > 0 && SpeedBoardFan == 0)
                                             {
-                                                TempCPUProc = v;
+                                                SpeedBoardFan = v;
                                             }
                                             if (sensor.Name.Contains("CPU"))
                                             {
-                                                TempCPUProc = v;
-                                                MaxFan = v;
+                                                SpeedBoardFan = v;
+                                                SpeedCPUFan = v;
                                             }
                                         }
                                         if (sensor.SensorType == SensorType.Temperature)
@@ -152,7 +152,7 @@ namespace Serv.HWMonitor
 
                                 }
 
-                                MaxFan = TempCPUProc;
+                                SpeedCPUFan = SpeedBoardFan;
 
                                 foreach (ISensor sensor in hw.Sensors)
                                 {
@@ -175,28 +175,28 @@ namespace Serv.HWMonitor
                                             {
                                                 if(sensor.Name.Contains("Package"))
                                                 {
-                                                    TempCPU2 = v;
+                                                    TempCPUFallback = v;
                                                     TempCPU = v;
                                                     MaxCPU = sensor.Max ?? 0;
-                                                    proc = true;
+                                                    mainFound = true;
                                                 }
                                                 else if (sensor.Name.Contains("Cores"))
                                                 {
-                                                    TempCPU2 = v;
+                                                    TempCPUFallback = v;
                                                     TempCPU = v;
                                                     MaxCPU = sensor.Max ?? 0;
-                                                    proc = true;
+                                                    mainFound = true;
                                                 }
                                                 else if (sensor.Name.Contains("Tdie"))
                                                 {
-                                                    TempCPU2 = v;
+                                                    TempCPUFallback = v;
                                                     TempCPU = v;
                                                     MaxCPU = sensor.Max ?? 0;                                                   
-                                                    proc = true;
+                                                    mainFound = true;
                                                 }
                                                 else if(v != 0)
                                                 {
-                                                    TempCPU2 = v;
+                                                    TempCPUFallback = v;
                                                     MaxCPU = sensor.Max ?? 0;
                                                 }
                                                 
@@ -235,10 +235,10 @@ namespace Serv.HWMonitor
                                             }
 
                                             if (hw.HardwareType == HardwareType.Cpu)
-                                            {MaxFan = (int)v;}
+                                            {SpeedCPUFan = (int)v;}
 
                                             if (hw.HardwareType == HardwareType.GpuNvidia || hw.HardwareType == HardwareType.GpuAti || hw.HardwareType == HardwareType.GpuIntel)
-                                            {SpeedFan = (int)v;}
+                                            {SpeedGPUFan = (int)v;}
                                         }
 
                                     }
@@ -248,9 +248,9 @@ namespace Serv.HWMonitor
                                     }
                                 }
                             }
-                            catch (Exception exa2)
+                            catch (Exception ex)
                             {
-                                WriteLog("Update2 Error: " + exa2.Message);
+                                WriteLog("Update2 Error: " + ex.Message);
                                 WriteLog("Update sensors failed");
                                 WriteLog("Restarting computer class");
                                 try
@@ -270,9 +270,9 @@ namespace Serv.HWMonitor
                             }
                         }
 
-                        if (proc == false)
+                        if (mainFound == false)
                         {
-                            TempCPU = TempCPU2;
+                            TempCPU = TempCPUFallback;
                         }
                     }
                     catch (Exception)
@@ -324,8 +324,8 @@ namespace Serv.HWMonitor
                     outbuf[3] = pktidx;
                     
                     outbuf[4] = (byte)TempCPU;                 
-                    outbuf[5] = (byte)((int)MaxFan>>8);
-                    outbuf[6] = (byte)((int)MaxFan);
+                    outbuf[5] = (byte)((int)SpeedCPUFan>>8);
+                    outbuf[6] = (byte)((int)SpeedCPUFan);
 
                     
 
@@ -422,11 +422,11 @@ namespace Serv.HWMonitor
 
                 }
             }
-            catch(Exception exe)
+            catch(Exception ex)
             {
                 WriteLog("Exec error");
-                WriteLog(exe.Message);
-                WriteLog(exe.StackTrace);
+                WriteLog(ex.Message);
+                WriteLog(ex.StackTrace);
             }
             finally
             {
@@ -527,12 +527,12 @@ namespace Serv.HWMonitor
                                             lock (usbsema)
                                             {
 
-                                                byte[] bootbuf = new byte[65];
-                                                bootbuf[0] = 0x01;
-                                                bootbuf[1] = 0x81;
-                                                bootbuf[2] = 0xE4;
+                                                byte[] verbuf = new byte[65];
+                                                verbuf[0] = 0x01;
+                                                verbuf[1] = 0x81;
+                                                verbuf[2] = 0xE4;
 
-                                                WriteUsb(bootbuf);
+                                                WriteUsb(verbuf);
 
                                                 byte[] buf = ReadUsb();
                                                 if (buf != null)
@@ -558,12 +558,12 @@ namespace Serv.HWMonitor
                                             lock (usbsema)
                                             {
 
-                                                byte[] bootbuf = new byte[65];
-                                                bootbuf[0] = 0x01;
-                                                bootbuf[1] = 0x81;
-                                                bootbuf[2] = 0xE4;
+                                                byte[] verbuf = new byte[65];
+                                                verbuf[0] = 0x01;
+                                                verbuf[1] = 0x81;
+                                                verbuf[2] = 0xE4;
 
-                                                WriteUsb(bootbuf);
+                                                WriteUsb(verbuf);
 
                                                 byte[] buf = ReadUsb();
                                                 if (buf != null)
@@ -703,15 +703,15 @@ namespace Serv.HWMonitor
                                                     QueueLog("Sending update signal");
                                                     byte[] optupbytes = new byte[128];
                                                     optupbytes[0] = 0x03;
-                                                    optupbytes[1] = (byte)(255);
-                                                    optupbytes[2] = (byte)(0x05);
+                                                    optupbytes[1] = 255;
+                                                    optupbytes[2] = 0x05;
                                                     pipeServer.Write(optupbytes, 0, 128);
 
                                                     QueueLog("Sending selection");
                                                     byte[] optselbytes = new byte[128];
                                                     optselbytes[0] = 0x03;
-                                                    optselbytes[1] = (byte)(255);
-                                                    optselbytes[2] = (byte)(0x06);
+                                                    optselbytes[1] = 255;
+                                                    optselbytes[2] = 0x06;
 
                                                     System.Buffer.BlockCopy(SelectedSensors.ToArray(), 0, optselbytes, 3, 6);
 
@@ -964,11 +964,9 @@ namespace Serv.HWMonitor
 
                 if (connection == null || connection.Handle == System.IntPtr.Zero) { return 1; }
 
-                var a = Scrambler(_initval, data);
-
                 try
                 {
-                    connection.Write(a.ToArray());
+                    connection.Write(Scrambler(_initval, data).ToArray());
                     return 0;
                 }
                 catch (Exception e)
@@ -1042,7 +1040,7 @@ namespace Serv.HWMonitor
             _outp[0] = 0x01;
             _outp[1] = 0x81;
             _outp[2] = 0xE3;
-            connection.Write(_outp.ToArray());
+            connection.Write(_outp);
             try
             {
                 _inputs = connection.Read(65);
@@ -1171,7 +1169,7 @@ namespace Serv.HWMonitor
 
                 ListSensors = new Dictionary<string, int>();
 
-                int incre = 1;
+                int nextIndex = 1;
                 AllSensors.Add(0);
 
                 foreach (IHardware hw in computer.Hardware)
@@ -1185,7 +1183,7 @@ namespace Serv.HWMonitor
                             {
                                 CpuFans.Add(sensor.Name);
                                 AllSensors.Add(0);
-                                ListSensors[sensor.Name] = incre++;
+                                ListSensors[sensor.Name] = nextIndex++;
                             }
 
                             if (sensor.SensorType == SensorType.Temperature)
@@ -1194,7 +1192,7 @@ namespace Serv.HWMonitor
                                 {
                                     CpuSensors.Add(sensor.Name);
                                     AllSensors.Add(0);
-                                    ListSensors[sensor.Name] = incre++;
+                                    ListSensors[sensor.Name] = nextIndex++;
                                 }
                             }
                         }
@@ -1209,23 +1207,23 @@ namespace Serv.HWMonitor
                             {
                                 if (sensor.Name.Contains("Package"))
                                 {
-                                    if (!SelectedSensorsFlag) { SelectedSensors[0] = (byte)incre; }
+                                    if (!SelectedSensorsFlag) { SelectedSensors[0] = (byte)nextIndex; }
                                 }
                                 else
                                 if (sensor.Name.Contains("Cores"))
                                 {
-                                    if (!SelectedSensorsFlag) { SelectedSensors[0] = (byte)incre; }
+                                    if (!SelectedSensorsFlag) { SelectedSensors[0] = (byte)nextIndex; }
                                 }
                                 else
                                 if (sensor.Name.Contains("Tdie"))
                                 {
-                                    if (!SelectedSensorsFlag) { SelectedSensors[0] = (byte)incre; }
+                                    if (!SelectedSensorsFlag) { SelectedSensors[0] = (byte)nextIndex; }
                                 }
                                 
 
                                 CpuSensors.Add(sensor.Name);
                                 AllSensors.Add(0);
-                                ListSensors[sensor.Name] = incre++;                               
+                                ListSensors[sensor.Name] = nextIndex++;                               
                             }
 
                             if (hw.HardwareType == HardwareType.GpuNvidia || hw.HardwareType == HardwareType.GpuAti || hw.HardwareType == HardwareType.GpuIntel)
@@ -1234,9 +1232,9 @@ namespace Serv.HWMonitor
                                 AllSensors.Add(0);
                                 if (!SelectedSensorsFlag && !sensor.Name.Contains("Hot Spot"))
                                 {
-                                    SelectedSensors[1] = (byte)incre;
+                                    SelectedSensors[1] = (byte)nextIndex;
                                 }
-                                ListSensors[sensor.Name] = incre++;
+                                ListSensors[sensor.Name] = nextIndex++;
                             }
 
                         }
@@ -1246,8 +1244,8 @@ namespace Serv.HWMonitor
                             {
                                 CpuFans.Add(sensor.Name);
                                 AllSensors.Add(0);
-                                if (!SelectedSensorsFlag) { SelectedSensors[2] = (byte)incre; }
-                                ListSensors[sensor.Name] = incre++;
+                                if (!SelectedSensorsFlag) { SelectedSensors[2] = (byte)nextIndex; }
+                                ListSensors[sensor.Name] = nextIndex++;
 
                                
                             }
@@ -1256,8 +1254,8 @@ namespace Serv.HWMonitor
                             {
                                 GpuFans.Add(sensor.Name);
                                 AllSensors.Add(0);
-                                if (!SelectedSensorsFlag) { SelectedSensors[3] = (byte)incre; }
-                                ListSensors[sensor.Name] = incre++;
+                                if (!SelectedSensorsFlag) { SelectedSensors[3] = (byte)nextIndex; }
+                                ListSensors[sensor.Name] = nextIndex++;
                             }
                         }
                     }
@@ -1276,12 +1274,12 @@ namespace Serv.HWMonitor
                 {
                     WriteLog("Requesting Version");
                     System.Threading.Thread.Sleep(100);
-                    byte[] bootbuf = new byte[65];
-                    bootbuf[0] = 0x01;
-                    bootbuf[1] = 0x81;
-                    bootbuf[2] = 0xE4;
+                    byte[] verbuf = new byte[65];
+                    verbuf[0] = 0x01;
+                    verbuf[1] = 0x81;
+                    verbuf[2] = 0xE4;
 
-                    WriteUsb(bootbuf);
+                    WriteUsb(verbuf);
 
                     byte[] buf = ReadUsb();
                     if (buf != null)
