@@ -43,7 +43,7 @@ namespace Apps.HardwareMonitor
         Dictionary<string, int> ListSensors = new Dictionary<string, int>();
         List<int> AllSensors = new List<int>();
 
-        int service_rfresh_timer = 1;
+        int service_refresh_timer = 1;
 
         List<int> SelectedSensors = new List<int>() { 0, 0, 0, 0, 0, 0, 0, 0 };
         List<int> DefaultSelectedSensors = new List<int>() { 0, 0, 0, 0, 0, 0, 0, 0 };
@@ -715,10 +715,10 @@ namespace Apps.HardwareMonitor
 
             // The counter is reset to 20, so the service status is refreshed every 21 ticks, about
             // 5.25 seconds.
-            if (service_rfresh_timer-- < 1)
+            if (service_refresh_timer-- < 1)
             {
                 backendservice.Refresh();
-                service_rfresh_timer = 20;
+                service_refresh_timer = 20;
             }
 
             // While a connect is running, its messages are not overwritten with the service
@@ -926,8 +926,7 @@ namespace Apps.HardwareMonitor
                         string sourceString = "  [" + item.Source + "]";
                         WriteLog(sourceString.PadRight(11, ' '), Brushes.Blue);
                     }
-                    string valueString = item.Value;
-                    WriteLog(valueString + Environment.NewLine, Brushes.Black);
+                    WriteLog(item.Value + Environment.NewLine, Brushes.Black);
                 }
             }
 
@@ -988,9 +987,7 @@ namespace Apps.HardwareMonitor
         {
             if (IsEncrypted)
             {
-                List<byte> outPacket = Scrambler(_initval, data);
-
-                dev.Write(outPacket.ToArray());
+                dev.Write(Scrambler(_initval, data).ToArray());
             }
             else
             dev.Write(data);
@@ -1004,17 +1001,14 @@ namespace Apps.HardwareMonitor
             logger.Info("Connecting to device...");
 
             cts = new CancellationTokenSource();
-            var token = cts.Token;
             USBDevice dev;
             int i = 10;
-            dev = new USBDevice();
             while(i-->0)
             {
                 dev = MultiVidPidOpen();
                 if (dev.Handle != IntPtr.Zero)
                 {
-                    string prod = dev.GetProductString();
-                    logger.Info(prod);
+                    logger.Info(dev.GetProductString());
 
                     logger.Info("Device found!");
 
@@ -1108,7 +1102,6 @@ namespace Apps.HardwareMonitor
 
         async void Update_Click(object sender, RoutedEventArgs e)
         {
-            var cts = new CancellationTokenSource();
             if (busy) return;
             busy = true;
             bool wasEncrypted = IsEncrypted;
@@ -1210,7 +1203,6 @@ namespace Apps.HardwareMonitor
                             break;
                         }
                         logger.Info("Device not found, retrying...");
-                        Dev = null;
                         Dev = MultiVidPidOpen();
                     }
                 }
