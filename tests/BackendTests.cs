@@ -8,7 +8,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The backend's jobs B1, B4 to B9 through Service1 and HWMPipe, with the stand-in display.
+    /// The backend's start, pipe requests, power events and stop through Service1 and HWMPipe.
     /// </summary>
     public class BackendTests
     {

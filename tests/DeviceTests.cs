@@ -8,7 +8,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The backend's device jobs B2, B3 and F4 against the stand-in display.
+    /// The backend's firmware check at start, display loop and version request, against the
+    /// stand-in display.
     /// </summary>
     public class DeviceTests
     {
